@@ -7,6 +7,8 @@ using System.Windows.Forms;
 namespace MhxyToolbox
 {
     // ---------------- 布局算法 ----------------
+    internal enum LayoutMode { Grid, MainSide, Cascade }
+
     // 行列阵：按格子排布，缩放模式下只缩小不放大。 主侧阵：主窗口放左侧剩余区域，其余窗口等比缩放平铺右侧。 层叠：原比例阶梯位移共用一个缩放比例。
     internal static class Layout
     {

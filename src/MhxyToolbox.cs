@@ -159,6 +159,8 @@ namespace MhxyToolbox
         }
     }
 
+    internal enum TimerKind { Up, Down, Alarm }
+
     /// <summary>一个计时器 / 倒计时 / 闹钟。只保存「设置 + 已经走完的时间」。</summary>
     internal class TimerModel
     {

@@ -19,6 +19,8 @@ namespace MhxyToolbox
     internal struct POINT { public int X, Y; public POINT(int x, int y) { X = x; Y = y; } }
     [StructLayout(LayoutKind.Sequential)]
     internal struct SIZE { public int cx, cy; public SIZE(int w, int h) { cx = w; cy = h; } }
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct BLENDFUNCTION { public byte BlendOp, BlendFlags, SourceConstantAlpha, AlphaFormat; }
 
     internal static class Native
     {
