@@ -39,10 +39,11 @@ namespace MhxyToolbox
     internal class App
     {
         private readonly System.Windows.Application wpf;
-        private readonly Settings settings = new Settings();
-        private readonly LayoutMemory mem;
-        private readonly TimerJobs timers;
+        public readonly Settings Settings = new Settings();
+        public readonly LayoutMemory Mem;
+        public readonly TimerJobs Timers;
         private FloatBar bar;
+        private MainWin main;
         private HotkeyManager hotkeys;
         private NotifyIcon tray;
         private System.Windows.Forms.Timer tick;
@@ -50,37 +51,58 @@ namespace MhxyToolbox
         public App(System.Windows.Application wpf)
         {
             this.wpf = wpf;
-            mem = new LayoutMemory(settings);
-            timers = new TimerJobs(new TimerStore(settings));
+            Mem = new LayoutMemory(Settings);
+            Timers = new TimerJobs(new TimerStore(Settings));
         }
 
         public void Start()
         {
-            mem.MigrateLegacy();
+            Mem.MigrateLegacy();
 
             tray = new NotifyIcon { Icon = SystemIcons.Application, Text = AppInfo.Name, Visible = true };
             var menu = new ContextMenuStrip();
+            menu.Items.Add("打开主窗口", null, delegate { main.Show(); });
             menu.Items.Add("计时悬浮条", null, delegate { ToggleFloat(); });
             menu.Items.Add("退出", null, delegate { Exit(); });
             tray.ContextMenuStrip = menu;
+            tray.DoubleClick += delegate { main.Show(); };
 
-            bar = new FloatBar(settings, timers.Rows);
-            bar.TimerAction += delegate(TimerVM row, string tag) { timers.Act(row, tag, DateTime.UtcNow); };
-            bar.Closed += delegate { settings.Set("FloatVisible", false); };
-            if (settings.GetBool("FloatVisible", true)) bar.Show();
+            bar = new FloatBar(Settings, Timers.Rows);
+            bar.TimerAction += delegate(TimerVM row, string tag) { Timers.Act(row, tag, DateTime.UtcNow); };
+            bar.Closed += delegate { Settings.Set("FloatVisible", false); };
+            bar.OpenMain += delegate { main.Show(); };
+            if (Settings.GetBool("FloatVisible", true)) bar.Show();
 
             tick = new System.Windows.Forms.Timer { Interval = 1000 };
             tick.Tick += delegate { OnTick(); };
             tick.Start();
 
-            hotkeys = new HotkeyManager(settings);
+            hotkeys = new HotkeyManager(Settings);
             hotkeys.Pressed += OnHotkey;
+            RegisterHotkeys();
+
+            main = new MainWin(this);
+            main.Show();
+        }
+
+        // 按设置重新注册快捷键；注册不上的告诉用户，并返回它们
+        public List<string> RegisterHotkeys()
+        {
             var failed = hotkeys.RegisterAll();
             if (failed.Count > 0) Tell("这些快捷键被别的程序占用，没能注册：\n" + string.Join("\n", failed));
+            return failed;
+        }
+
+        // 导入设置之后：按新设置重建计时的行、快捷键和主窗口里的列表
+        public void Reload()
+        {
+            Timers.Reload(new TimerStore(Settings));
+            RegisterHotkeys();
+            main.Refresh();
         }
 
         // 通过托盘气泡告诉用户
-        private void Tell(string text)
+        public void Tell(string text)
         {
             if (!string.IsNullOrEmpty(text)) tray.ShowBalloonTip(3000, AppInfo.Name, text, ToolTipIcon.Info);
         }
@@ -88,18 +110,25 @@ namespace MhxyToolbox
         // 每秒：走完的计时存下来并提醒，刷新每一行，再把悬浮条顶上去
         private void OnTick()
         {
-            foreach (var t in timers.Tick(DateTime.UtcNow))
+            foreach (var t in Timers.Tick(DateTime.UtcNow))
             {
                 Tell("「" + t.Name + "」时间到了！");
                 SystemSounds.Exclamation.Play();
             }
+            main.Tick();
             bar.KeepOnTop();
+        }
+
+        public void ShowFloat()
+        {
+            bar.Show();
+            Settings.Set("FloatVisible", true);
         }
 
         private void ToggleFloat()
         {
             if (bar.Visible) bar.Hide(); else bar.Show();
-            settings.Set("FloatVisible", bar.Visible);
+            Settings.Set("FloatVisible", bar.Visible);
         }
 
         private void OnHotkey(string id)
@@ -107,15 +136,15 @@ namespace MhxyToolbox
             switch (id)
             {
                 case "float": ToggleFloat(); return;
-                case "tile": Tell(Win.Tile(settings)); return;
-                case "savemem": Tell(Win.SaveLayout(mem)); return;
+                case "tile": Tell(Win.Tile(Settings)); return;
+                case "savemem": Tell(Win.SaveLayout(Mem)); return;
                 case "next": Win.Switch(1); return;
                 case "prev": Win.Switch(-1); return;
                 case "topmost": Tell(Win.ToggleTopmost() ? "当前窗口已置顶。" : "当前窗口已取消置顶。"); return;
                 case "minall": Win.MinimizeAll(); return;
                 case "restoreall": Win.RestoreAll(); return;
             }
-            if (id.StartsWith("mem")) Tell(Win.RestoreLayout(mem, int.Parse(id.Substring(3))));
+            if (id.StartsWith("Mem")) Tell(Win.RestoreLayout(Mem, int.Parse(id.Substring(3))));
             else if (id.StartsWith("win") && !Win.SwitchTo(int.Parse(id.Substring(3)))) Tell("没有 " + id.Substring(3) + " 号窗口。");
         }
 
@@ -136,27 +165,47 @@ namespace MhxyToolbox
     // 计时的活：悬浮条和主窗口共用的一份行，按钮和每秒的 tick 都走这里（不含 WPF 窗口）。
     internal class TimerJobs
     {
-        public readonly TimerStore Store;
+        public TimerStore Store;
         public readonly ObservableCollection<TimerVM> Rows = new ObservableCollection<TimerVM>();
 
-        public TimerJobs(TimerStore store)
+        public TimerJobs(TimerStore store) { Reload(store); }
+
+        // 换成 store 里的计时，重建全部行（同一个 Id）；程序没开或睡眠时错过的闹钟先跳过
+        public void Reload(TimerStore store)
         {
             Store = store;
-            // 程序没开或睡眠时错过的闹钟，启动时跳过
-            foreach (var t in store.Items) if (t.SkipMissed(DateTime.UtcNow)) store.Save(t);
-            Reload(DateTime.UtcNow);
+            DateTime now = DateTime.UtcNow;
+            foreach (var t in store.Items) if (t.SkipMissed(now)) store.Save(t);
+            Rows.Clear();
+            foreach (var t in store.Items) Rows.Add(NewRow(t, now));
         }
 
-        // 按 Store.Items 重建全部行（同一个 Id）
-        public void Reload(DateTime now)
+        private static TimerVM NewRow(TimerModel t, DateTime now)
         {
-            Rows.Clear();
-            foreach (var t in Store.Items)
-            {
-                var row = new TimerVM { Id = t.Id };
-                row.Update(t, now);
-                Rows.Add(row);
-            }
+            var row = new TimerVM { Id = t.Id };
+            row.Update(t, now);
+            return row;
+        }
+
+        // 主窗口的编辑区：新建、保存、删除，共用的行跟着变
+        public TimerVM Add(TimerModel spec, DateTime now)
+        {
+            var row = NewRow(Store.Add(spec), now);
+            Rows.Add(row);
+            return row;
+        }
+
+        public void Update(TimerVM row, TimerModel spec, DateTime now)
+        {
+            var t = Store.Find(row.Id);
+            Store.Update(t, spec, now);
+            row.Update(t, now);
+        }
+
+        public void Remove(TimerVM row)
+        {
+            Store.Remove(Store.Find(row.Id));
+            Rows.Remove(row);
         }
 
         // 行上的按钮：play 开始 / 暂停（闹钟：开 / 关），reset 重置
