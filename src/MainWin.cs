@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
+using System.Windows.Media;
 
 namespace MhxyToolbox
 {
@@ -15,7 +16,7 @@ namespace MhxyToolbox
     {
         private readonly Window win;
         private readonly App app;
-        private readonly ListView winList, memList, timerList;
+        private readonly ListView winList, memList, timerList, pinList;
         private readonly List<TextBox> hotkeyBoxes = new List<TextBox>();
         private List<WinVM> windows = new List<WinVM>();
 
@@ -31,6 +32,7 @@ namespace MhxyToolbox
             memList = (ListView)win.FindName("MemList");
             timerList = (ListView)win.FindName("TimerList");
             timerList.ItemsSource = app.Timers.Rows;
+            pinList = (ListView)win.FindName("PinList");
 
             // ---- 窗口 ----
             Click("BtnRefresh", RefreshWindows);
@@ -113,6 +115,10 @@ namespace MhxyToolbox
                 Refresh();
             });
 
+            // ---- 光点 ----
+            Click("BtnClearPins", delegate { if (Confirm("清除全部光点？")) { app.Pins.Clear(); RefreshPins(); } });
+            Click("BtnTogglePins", delegate { app.Pins.Toggle(); });
+
             // ---- 其它 ----
             Click("BtnExport", delegate
             {
@@ -156,6 +162,7 @@ namespace MhxyToolbox
             for (int i = 0; i < hotkeyBoxes.Count; i++) hotkeyBoxes[i].Text = HotkeyManager.KeyFor(app.Settings, HotkeyDefs.All[i]);
             RefreshWindows();
             RefreshLayouts();
+            RefreshPins();
         }
 
         // 每秒：标出现在的前台窗口
@@ -173,6 +180,18 @@ namespace MhxyToolbox
         }
 
         private void RefreshLayouts() { memList.ItemsSource = MainJobs.Layouts(app.Mem, app.Settings); }
+
+        // 光点的颜色和画在屏幕上的一样
+        public void RefreshPins()
+        {
+            var ws = Win.Find();
+            pinList.ItemsSource = app.Pins.Points().Select((p, i) =>
+            {
+                string[] d = Pins.Describe(p, ws);
+                var c = Pins.Palette[i % Pins.Palette.Length];
+                return new PinVM { Index = i + 1, Number = d[0], Where = d[1], Coords = d[2], Brush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(c.R, c.G, c.B)) };
+            }).ToList();
+        }
 
         private void ShowTimer(TimerVM row)
         {

@@ -42,6 +42,8 @@ namespace MhxyToolbox
         public readonly Settings Settings = new Settings();
         public readonly LayoutMemory Mem;
         public readonly TimerJobs Timers;
+        public readonly Pins Pins;
+        private readonly Badges badges;
         private FloatBar bar;
         private MainWin main;
         private HotkeyManager hotkeys;
@@ -53,6 +55,8 @@ namespace MhxyToolbox
             this.wpf = wpf;
             Mem = new LayoutMemory(Settings);
             Timers = new TimerJobs(new TimerStore(Settings));
+            Pins = new Pins(Settings);
+            badges = new Badges(Settings);
         }
 
         public void Start()
@@ -72,6 +76,9 @@ namespace MhxyToolbox
             bar.Closed += delegate { Settings.Set("FloatVisible", false); };
             bar.OpenMain += delegate { main.Show(); };
             if (Settings.GetBool("FloatVisible", true)) bar.Show();
+
+            Pins.Show();
+            badges.Update();
 
             tick = new System.Windows.Forms.Timer { Interval = 1000 };
             tick.Tick += delegate { OnTick(); };
@@ -97,6 +104,8 @@ namespace MhxyToolbox
         public void Reload()
         {
             Timers.Reload(new TimerStore(Settings));
+            Pins.Show();
+            badges.Update();
             RegisterHotkeys();
             main.Refresh();
         }
@@ -116,6 +125,7 @@ namespace MhxyToolbox
                 SystemSounds.Exclamation.Play();
             }
             main.Tick();
+            badges.Update();
             bar.KeepOnTop();
         }
 
@@ -143,6 +153,10 @@ namespace MhxyToolbox
                 case "topmost": Tell(Win.ToggleTopmost() ? "当前窗口已置顶。" : "当前窗口已取消置顶。"); return;
                 case "minall": Win.MinimizeAll(); return;
                 case "restoreall": Win.RestoreAll(); return;
+                case "pin": Pins.Add(); main.RefreshPins(); return;
+                case "clearpins": Pins.Clear(); main.RefreshPins(); return;
+                case "togglepins": Tell(Pins.Toggle() ? "光点已显示。" : "光点已隐藏。"); return;
+                case "badges": badges.Toggle(); return;
             }
             if (id.StartsWith("Mem")) Tell(Win.RestoreLayout(Mem, int.Parse(id.Substring(3))));
             else if (id.StartsWith("win") && !Win.SwitchTo(int.Parse(id.Substring(3)))) Tell("没有 " + id.Substring(3) + " 号窗口。");

@@ -224,6 +224,18 @@ intptr_t WindowFromPoint(PT p)
 
 int GetCursorPos(PT *p) { load(); *p = cursor; return 1; }
 
+/* Drawing is not stood in for: a layered window's picture goes nowhere, and device contexts are
+ * plain non-zero numbers. */
+intptr_t GetDC(intptr_t h) { return 1; }
+int ReleaseDC(intptr_t h, intptr_t dc) { return 1; }
+int UpdateLayeredWindow(intptr_t h, intptr_t dst, PT *at, void *size, intptr_t src, PT *from, int key, void *blend, int flags) { return 1; }
+
+/* ---- gdi32 ---- */
+intptr_t CreateCompatibleDC(intptr_t dc) { return 2; }
+int DeleteDC(intptr_t dc) { return 1; }
+intptr_t SelectObject(intptr_t dc, intptr_t obj) { return 3; }
+int DeleteObject(intptr_t obj) { return 1; }
+
 /* ---- kernel32 ---- */
 uint32_t GetCurrentThreadId(void) { return (uint32_t)getpid(); }
 

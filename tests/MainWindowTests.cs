@@ -17,7 +17,7 @@ namespace MhxyToolbox.Tests
             var names = Regex.Matches(code, "(?:FindName|Box|Click)\\(\"(\\w+)\"[,)]").Cast<Match>().Select(m => m.Groups[1].Value)
                 .Concat(Enumerable.Range(0, 7).Select(i => "Day" + i)).Distinct().ToArray();
             Assert.Contains("HotkeyRows", names);
-            TimerJobsTests.CheckXaml("MainWindow.xaml", names, typeof(WinVM), typeof(MemVM), typeof(TimerVM), typeof(PinVM));
+            TimerJobsTests.CheckXaml("MainWindow.xaml", names, "WinVM", "MemVM", "TimerVM", "PinVM");
         }
 
         [Fact]

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using MhxyToolbox;
@@ -83,9 +86,16 @@ namespace MhxyToolbox.Tests
             Assert.Equal("到点了！点 ⟲ 确认", jobs.Rows.First().Sub);
         }
 
-        // XAML 里 FindName 要找的名字都在，每个绑定路径都是行的视图模型的属性
-        internal static void CheckXaml(string resource, string[] names, params Type[] rowTypes)
+        // XAML 里 FindName 要找的名字都在，每个绑定路径都是行的视图模型的属性（从元数据读：PinVM 的 Brush 在 Mono 下加载不了）
+        internal static void CheckXaml(string resource, string[] names, params string[] rowTypes)
         {
+            List<string> props;
+            using (var pe = new PEReader(File.OpenRead(typeof(TimerVM).Assembly.Location)))
+            {
+                var md = pe.GetMetadataReader();
+                props = md.TypeDefinitions.Select(md.GetTypeDefinition).Where(t => rowTypes.Contains(md.GetString(t.Name)))
+                    .SelectMany(t => t.GetProperties().Select(p => md.GetString(md.GetPropertyDefinition(p).Name))).ToList();
+            }
             XDocument doc;
             using (var s = typeof(TimerVM).Assembly.GetManifestResourceStream(resource)) doc = XDocument.Load(s);
             var x = XNamespace.Get("http://schemas.microsoft.com/winfx/2006/xaml");
@@ -93,13 +103,13 @@ namespace MhxyToolbox.Tests
             Assert.Empty(names.Except(found));
             foreach (var a in doc.Descendants().Attributes())
                 foreach (Match m in Regex.Matches(a.Value, @"\{Binding (?:Path=)?(\w+)"))
-                    Assert.True(rowTypes.Any(t => t.GetProperty(m.Groups[1].Value) != null), a.Value);
+                    Assert.Contains(m.Groups[1].Value, props);
         }
 
         [Fact]
         public void FloatBarXamlHoldsItsNamesAndTimerBindings()
         {
-            CheckXaml("FloatBar.xaml", new[] { "Handle", "BtnOpen", "BtnHide", "Empty", "Rows" }, typeof(TimerVM));
+            CheckXaml("FloatBar.xaml", new[] { "Handle", "BtnOpen", "BtnHide", "Empty", "Rows" }, "TimerVM");
         }
     }
 }
