@@ -158,7 +158,7 @@ namespace MhxyToolbox
                 case "togglepins": Tell(Pins.Toggle() ? "光点已显示。" : "光点已隐藏。"); return;
                 case "badges": badges.Toggle(); return;
             }
-            if (id.StartsWith("Mem")) Tell(Win.RestoreLayout(Mem, int.Parse(id.Substring(3))));
+            if (id.StartsWith("mem")) Tell(Win.RestoreLayout(Mem, int.Parse(id.Substring(3))));
             else if (id.StartsWith("win") && !Win.SwitchTo(int.Parse(id.Substring(3)))) Tell("没有 " + id.Substring(3) + " 号窗口。");
         }
 
