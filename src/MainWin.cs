@@ -184,12 +184,10 @@ namespace MhxyToolbox
         // 光点的颜色和画在屏幕上的一样
         public void RefreshPins()
         {
-            var ws = Win.Find();
-            pinList.ItemsSource = app.Pins.Points().Select((p, i) =>
+            pinList.ItemsSource = app.Pins.Items().Select((d, i) =>
             {
-                string[] d = Pins.Describe(p, ws);
                 var c = Pins.Palette[i % Pins.Palette.Length];
-                return new PinVM { Index = i + 1, Number = d[0], Where = d[1], Coords = d[2], Brush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(c.R, c.G, c.B)) };
+                return new PinVM { Index = i + 1, Number = d[1], Where = d[2], Coords = d[3], Brush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(c.R, c.G, c.B)) };
             }).ToList();
         }
 

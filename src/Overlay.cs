@@ -72,7 +72,7 @@ namespace MhxyToolbox
     }
 
     // ---------------- 参考光点 ----------------
-    // 设置里 Pins 存屏幕坐标（x,y;x,y…），PinsVisible 存显示还是隐藏；每个光点是一个以该点为圆心的小圆。
+    // 设置里 Pin.Count 个光点，Pin.N 存放下时记下的一项（见 Items），PinsVisible 存显示还是隐藏；每个光点是一个以该点为圆心的小圆。
     internal class Pins
     {
         public static readonly Color[] Palette = { Color.Red, Color.Lime, Color.DeepSkyBlue, Color.Gold, Color.Magenta, Color.Orange, Color.White, Color.Cyan };
@@ -84,30 +84,40 @@ namespace MhxyToolbox
 
         public bool Visible { get { return settings.GetBool("PinsVisible", true); } }
 
-        public List<Point> Points()
+        // 每个光点一项：{ 屏幕坐标 x,y, 下面的游戏窗口编号, 它的标题, 点在它可见边框里的坐标 }，不在游戏窗口上就是 - 和 桌面
+        public List<string[]> Items()
         {
-            var list = new List<Point>();
-            foreach (string s in settings.Get("Pins", "").Split(';'))
+            var list = new List<string[]>();
+            int count = settings.GetInt("Pin.Count", 0);
+            for (int i = 0; i < count; i++)
             {
-                string[] p = s.Split(',');
-                int x, y;
-                if (p.Length == 2 && int.TryParse(p[0], out x) && int.TryParse(p[1], out y)) list.Add(new Point(x, y));
+                string[] p = settings.Get("Pin." + i, "").Split('\t');
+                if (p.Length == 4) list.Add(p);
             }
             return list;
         }
 
-        // 在鼠标位置放一个
+        // 在鼠标位置放一个，记下它下面的游戏窗口（WindowFromPoint 再取顶层窗口）
         public void Add()
         {
             POINT c;
             Native.GetCursorPos(out c);
-            var pts = Points();
-            pts.Add(new Point(c.X, c.Y));
-            settings.Set("Pins", string.Join(";", pts.Select(p => p.X + "," + p.Y)));
+            IntPtr root = Native.GetAncestor(Native.WindowFromPoint(c), Native.GA_ROOT);
+            var w = Win.Find().FirstOrDefault(x => x.Handle == root);
+            Rectangle f = w == null ? Rectangle.Empty : Win.GetVisibleRect(w.Handle);
+            int n = settings.GetInt("Pin.Count", 0);
+            settings.Set("Pin." + n, c.X + "," + c.Y + "\t" + (w == null ? "-\t桌面" : w.Number + "\t" + w.Title.Replace("\t", " ")) + "\t" + (c.X - f.X) + "," + (c.Y - f.Y));
+            settings.Set("Pin.Count", n + 1);
             Show();
         }
 
-        public void Clear() { settings.Remove("Pins"); Show(); }
+        public void Clear()
+        {
+            int count = settings.GetInt("Pin.Count", 0);
+            for (int i = 0; i < count; i++) settings.Remove("Pin." + i);
+            settings.Remove("Pin.Count");
+            Show();
+        }
 
         public bool Toggle()
         {
@@ -122,28 +132,21 @@ namespace MhxyToolbox
             foreach (var d in Dots) d.Dispose();
             Dots.Clear();
             if (!Visible) return;
-            var pts = Points();
-            for (int i = 0; i < pts.Count; i++)
+            var items = Items();
+            for (int i = 0; i < items.Count; i++)
             {
+                string[] xy = items[i][0].Split(',');
+                int x, y;
+                if (xy.Length != 2 || !int.TryParse(xy[0], out x) || !int.TryParse(xy[1], out y)) continue;
                 var color = Palette[i % Palette.Length];
                 var o = new Overlay();
                 o.ShowBitmap(Overlay.NewBitmap(Dot, Dot, delegate(Graphics g)
                 {
                     using (var b = new SolidBrush(color)) g.FillEllipse(b, 1, 1, Dot - 2, Dot - 2);
                     using (var pen = new Pen(Color.FromArgb(200, Color.Black))) g.DrawEllipse(pen, 1, 1, Dot - 3, Dot - 3);
-                }), new Point(pts[i].X - Dot / 2, pts[i].Y - Dot / 2));
+                }), new Point(x - Dot / 2, y - Dot / 2));
                 Dots.Add(o);
             }
-        }
-
-        // 主窗口「光点」页一行的内容：{ 点下面的游戏窗口编号, 它的标题, 点在它可见边框里的坐标 }，不在游戏窗口上就是 - 和 桌面
-        public static string[] Describe(Point p, List<GameWindow> ws)
-        {
-            IntPtr root = Native.GetAncestor(Native.WindowFromPoint(new POINT(p.X, p.Y)), Native.GA_ROOT);
-            var w = ws.FirstOrDefault(x => x.Handle == root);
-            if (w == null) return new[] { "-", "桌面", p.X + "," + p.Y };
-            Rectangle f = Win.GetVisibleRect(w.Handle);
-            return new[] { w.Number.ToString(), w.Title, (p.X - f.X) + "," + (p.Y - f.Y) };
         }
     }
 

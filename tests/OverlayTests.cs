@@ -19,10 +19,10 @@ namespace MhxyToolbox.Tests
             pins.Add();
             Assert.Equal(new Rectangle(144, 244, 12, 12), pins.Dots[0].Place);
 
-            // PinVM 的 Number、Where、Coords 就是这三样
-            var rows = new Pins(new Settings()).Points().Select(p => Pins.Describe(p, Win.Find())).ToList();
-            Assert.Equal(new[] { "1", "梦幻西游 一", "50,50" }, rows[0]);
-            Assert.Equal(new[] { "-", "桌面", "5,5" }, rows[1]);
+            // 后三样就是 PinVM 的 Number、Where、Coords
+            var rows = new Pins(new Settings()).Items();
+            Assert.Equal(new[] { "150,250", "1", "梦幻西游 一", "50,50" }, rows[0]);
+            Assert.Equal(new[] { "5,5", "-", "桌面", "5,5" }, rows[1]);
             foreach (var d in pins.Dots) d.Dispose();
         }
 
@@ -34,12 +34,12 @@ namespace MhxyToolbox.Tests
             pins.Add();
             Assert.False(pins.Toggle());
             Assert.Empty(pins.Dots);
-            Assert.True(new Pins(new Settings()).Points().Any());
+            Assert.Single(new Pins(new Settings()).Items());
             Assert.True(pins.Toggle());
             Assert.Single(pins.Dots);
             pins.Clear();
             Assert.Empty(pins.Dots);
-            Assert.Empty(new Pins(new Settings()).Points());
+            Assert.Empty(new Pins(new Settings()).Items());
         }
 
         [Fact]
