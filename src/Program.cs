@@ -136,8 +136,9 @@ namespace MhxyToolbox
 
         private void ToggleFloat()
         {
-            if (bar.Visible) bar.Hide(); else bar.Show();
-            Settings.Set("FloatVisible", bar.Visible);
+            bool show = !bar.Visible;
+            if (show) bar.Show(); else bar.Hide();
+            Settings.Set("FloatVisible", show);
         }
 
         private void OnHotkey(string id)
