@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 
@@ -105,6 +106,20 @@ namespace MhxyToolbox
                 line.Children.Add(new TextBlock { Text = a.Name, VerticalAlignment = VerticalAlignment.Center });
                 lines.Children.Add(line);
                 hotkeyBoxes.Add(box);
+                // 按住修饰键再按一个键，就把这组键记进框里；没按修饰键照常打字、退格
+                box.PreviewKeyDown += delegate(object sender, KeyEventArgs e)
+                {
+                    var mods = Keyboard.Modifiers;
+                    if ((mods & (ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Shift | ModifierKeys.Windows)) == 0) return;
+                    var k = (System.Windows.Forms.Keys)KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
+                    if (Hotkey.IsModifierKey(k)) return; // 只按着修饰键，等主键
+                    var m = System.Windows.Forms.Keys.None;
+                    if ((mods & ModifierKeys.Control) != 0) m |= System.Windows.Forms.Keys.Control;
+                    if ((mods & ModifierKeys.Alt) != 0) m |= System.Windows.Forms.Keys.Alt;
+                    if ((mods & ModifierKeys.Shift) != 0) m |= System.Windows.Forms.Keys.Shift;
+                    box.Text = new Hotkey { Modifiers = m, Win = (mods & ModifierKeys.Windows) != 0, Key = k }.ToString();
+                    e.Handled = true;
+                };
             }
             Click("BtnSaveHotkeys", delegate
             {
