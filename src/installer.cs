@@ -81,6 +81,8 @@ namespace MhxyToolbox
             // The trailing backslash is removed so the quoted path passed to cmd doesn't end in a
             // backslash.
             string dir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+            // 下面会删掉注册表里的项，先记下自己是不是安装副本
+            bool installed = IsInstalledCopy;
 
             // 快捷方式
             foreach (string f in new[] { StartMenuShortcut, DesktopShortcut })
@@ -90,7 +92,7 @@ namespace MhxyToolbox
             try { Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(UninstallKey, false); } catch (Exception) { }
 
             // 安装目录：只有确认是安装副本才批量删；从别的地方跑的话别动人家的文件夹
-            if (SamePath(dir, DefaultDir) || File.Exists(Path.Combine(dir, "梦幻多开工具箱.exe")))
+            if (SamePath(dir, DefaultDir) || installed)
             {
                 // 稍等几秒（等让出文件锁）再删整个文件夹；用 ping 当延时
                 var psi = new ProcessStartInfo("cmd.exe", "/c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"" + dir + "\"")
