@@ -69,11 +69,10 @@ namespace MhxyToolbox
             get
             {
                 uint n = 0;
-                // These are RegisterHotKey's MOD_CONTROL, MOD_ALT, MOD_SHIFT and MOD_WIN bits.
-                if ((Modifiers & Keys.Control) != 0) n |= 0x0002;
-                if ((Modifiers & Keys.Alt) != 0) n |= 0x0001;
-                if ((Modifiers & Keys.Shift) != 0) n |= 0x0004;
-                if (Win) n |= 0x0008;
+                if ((Modifiers & Keys.Control) != 0) n |= Native.MOD_CONTROL;
+                if ((Modifiers & Keys.Alt) != 0) n |= Native.MOD_ALT;
+                if ((Modifiers & Keys.Shift) != 0) n |= Native.MOD_SHIFT;
+                if (Win) n |= Native.MOD_WIN;
                 return n;
             }
         }
@@ -172,8 +171,8 @@ namespace MhxyToolbox
             {
                 var hk = Hotkey.Parse(KeyFor(settings, a));
                 if (hk.IsEmpty) continue;
-                // 0x4000 is MOD_NOREPEAT: holding the keys down fires only once.
-                if (Native.RegisterHotKey(Handle, next, hk.NativeMods | 0x4000, (uint)hk.Key)) // 0x4000 = 不自动重复
+                // MOD_NOREPEAT: holding the keys down fires only once.
+                if (Native.RegisterHotKey(Handle, next, hk.NativeMods | Native.MOD_NOREPEAT, (uint)hk.Key))
                     ids[next] = a.Id;
                 else
                     failed.Add(a.Name + "（" + hk + "）");
