@@ -106,7 +106,7 @@ namespace MhxyToolbox
                 Keys k;
                 // '0'..'9' map straight to Keys.D0..D9, because the enum values equal the
                 // character codes. Example: "3" becomes Keys.D3, not NumPad3.
-                if (p.Length == 1 && p[0] >= '0' && p[0] <= '9') k = (Keys)('0' + (p[0] - '0'));
+                if (p.Length == 1 && p[0] >= '0' && p[0] <= '9') k = (Keys)p[0];
                 else if (p == "`" || p == "~") k = Keys.Oemtilde;
                 else if (!Enum.TryParse(p, true, out k)) return new Hotkey(); // 识别不出就当没设，免得注册一个怪键
                 // With more than one main key, the last one wins.
@@ -125,7 +125,7 @@ namespace MhxyToolbox
             if (Win) ps.Add("Win");
             // Digit keys are written as a bare digit and the tilde key as "`", so Parse reads the
             // output of ToString back to the same key.
-            if (Key >= Keys.D0 && Key <= Keys.D9) ps.Add(((int)(Key - Keys.D0)).ToString());
+            if (Key >= Keys.D0 && Key <= Keys.D9) ps.Add((Key - Keys.D0).ToString());
             else if (Key == Keys.Oemtilde) ps.Add("`");
             else ps.Add(Key.ToString());
             return string.Join("+", ps);
