@@ -138,22 +138,22 @@ namespace MhxyToolbox
             int avail = Math.Min(area.Width, k * scaledSideW);
 
             // 缩放模式下主窗口在剩余宽度内等比缩小（不放大）。
-            double scale2 = resize ? Math.Min(1.0, Math.Min((double)(area.Width - avail) / main.Width, (double)area.Height / main.Height)) : 1.0;
-            Size r = Scale(main, scale2);
+            double mainScale = resize ? Math.Min(1.0, Math.Min((double)(area.Width - avail) / main.Width, (double)area.Height / main.Height)) : 1.0;
+            Size r = Scale(main, mainScale);
             // This is the width left for the main window, counted from area.X, and the main window
             // is centred within it.
             int mainLeft = area.Width - avail;
             result.Add(new Rectangle(new Point(area.X + Math.Max(0, (mainLeft - r.Width) / 2), area.Y + Math.Max(0, (area.Height - r.Height) / 2)), r));
 
-            int rowOverlap = sideRows > 1 ? Clamp((area.Height - scaledSideH) / (sideRows - 1), 0, scaledSideH) : 0;
-            int gridH = scaledSideH + rowOverlap * (sideRows - 1), gridTop = area.Y + Math.Max(0, (area.Height - gridH) / 2);
+            int rowStep = sideRows > 1 ? Clamp((area.Height - scaledSideH) / (sideRows - 1), 0, scaledSideH) : 0;
+            int gridH = scaledSideH + rowStep * (sideRows - 1), gridTop = area.Y + Math.Max(0, (area.Height - gridH) / 2);
             // The side grid is anchored to the right edge of the area. With resize off it can
             // overlap the main window if even one column does not fit beside it.
             int rightStart = area.Right - avail;
             for (int i = 1; i < n; i++)
             {
                 int idx = i - 1, row = idx / k, col = idx % k;
-                result.Add(new Rectangle(new Point(rightStart + col * scaledSideW, gridTop + row * rowOverlap), Scale(sizes[i], sideScale)));
+                result.Add(new Rectangle(new Point(rightStart + col * scaledSideW, gridTop + row * rowStep), Scale(sizes[i], sideScale)));
             }
             return result;
         }

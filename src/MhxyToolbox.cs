@@ -431,7 +431,7 @@ namespace MhxyToolbox
             bool clockOrRules = kindChanged || t.AlarmMinute != spec.AlarmMinute || t.Days != spec.Days;
             // Read before the fields are overwritten: true means the alarm was switched on under
             // its old settings.
-            bool onceHappened = t.IsAlarm && t.NextTicks != 0;
+            bool wasOn = t.IsAlarm && t.NextTicks != 0;
             t.Name = spec.Name;
             t.Kind = spec.Kind;
             t.DurationMs = spec.DurationMs;
@@ -445,7 +445,7 @@ namespace MhxyToolbox
                     t.Rang = false;
                     // A changed alarm that was on, or that just became an alarm, is rescheduled
                     // from now. An alarm that was off stays off.
-                    t.NextTicks = (onceHappened || kindChanged) ? t.NextAlarm(now).Ticks : 0;
+                    t.NextTicks = (wasOn || kindChanged) ? t.NextAlarm(now).Ticks : 0;
                 }
             }
             // Non-alarm kinds never keep a schedule or a pending ring, so Running and IsFinished
